@@ -108,7 +108,7 @@ namespace Melrotra.Gis.Geodatabase.ShapefileFormat
             // Both files are recreated and truncated; the header area is skipped now and filled
             // last, once the total length and extent are known.
             BinaryWriter shpWriter = new BinaryWriter(new BufferedStream(new FileStream(filePath, FileMode.Create)));
-            string shxFilePath = filePath.ToLower().Replace(".shp", ".shx");
+            string shxFilePath = Path.ChangeExtension(filePath, ".shx");
             BinaryWriter shxWriter = new BinaryWriter(new BufferedStream(new FileStream(shxFilePath, FileMode.Create)));
             try
             {
