@@ -67,7 +67,7 @@ namespace Melrotra.Gis.Geodatabase.ShapefileFormat
                             Type columnType = table.Columns[j].DataType;
                             if (columnType == typeof(string))
                             {
-                                value = str;
+                                value = str.TrimEnd((char)ValuePaddingByte);
                             }
                             else if (IsEmptyContainsOnlySpaces(str))
                             {
