@@ -24,9 +24,11 @@ namespace Melrotra.Gis.Geodatabase
                     "directoryPath",
                     "The specified path does not refer to an existing directory");
             // A single trailing separator is stripped so "dir" and "dir\" share one cached
-            // instance; only one character is removed, so "dir\\" still differs.
-            if (directoryPath.EndsWith(Path.DirectorySeparatorChar.ToString()) || 
-                directoryPath.EndsWith(Path.AltDirectorySeparatorChar.ToString()))
+            // instance; only one character is removed, so "dir\\" still differs. A root such as
+            // "/" or "C:\" keeps its separator.
+            if ((directoryPath.EndsWith(Path.DirectorySeparatorChar.ToString()) || 
+                directoryPath.EndsWith(Path.AltDirectorySeparatorChar.ToString())) &&
+                directoryPath != Path.GetPathRoot(directoryPath))
             {
                 directoryPath = directoryPath.Substring(0, directoryPath.Length - 1);
             }
@@ -94,6 +96,7 @@ namespace Melrotra.Gis.Geodatabase
 
         public FeatureClass OpenFeatureClass(string name) 
         {
+            ValidateState();
             return OpenFeatureClass(name, true);
         }
 

@@ -87,8 +87,7 @@ namespace Melrotra.Gis.Geodatabase.ShapefileFormat
                             }
                             else if (columnType == typeof(short))
                             {
-                                // Parsed with the current culture, unlike the other numeric types.
-                                value = short.Parse(str);
+                                value = short.Parse(str, NumberCulture.NumberFormat);
                             }
                             else
                             {
@@ -282,8 +281,8 @@ namespace Melrotra.Gis.Geodatabase.ShapefileFormat
             Debug.Assert(columnSizes.Length == table.Columns.Count);
             writer.Write((byte)DbfVersion);
             DateTime now = DateTime.Now;
-            // The byte cast keeps only the low eight bits of the year.
-            writer.Write((byte)now.Year);
+            // The year is stored as years since 1900.
+            writer.Write((byte)(now.Year - 1900));
             writer.Write((byte)now.Month);
             writer.Write((byte)now.Day);
             writer.Write(table.Rows.Count);
@@ -366,11 +365,13 @@ namespace Melrotra.Gis.Geodatabase.ShapefileFormat
             bool done = true;
             for (int i = 0; i < columnCount; i++)
             {
-                // -1 marks a column whose width comes from the longest value in the rows. This
-                // applies to strings with MaxLength -1 and to types with no known width.
+                // -1 marks a column whose width comes from the longest value in the rows, and is
+                // at least one character. This applies to strings with MaxLength -1 and to types
+                // with no known width.
                 columnSizes[i] = variableColumnSizes[i] = GetColumnSize(table.Columns[i]);
                 if (variableColumnSizes[i] == -1)
                 {
+                    columnSizes[i] = 1;
                     done = false;
                 }
             }

@@ -105,13 +105,16 @@ namespace Melrotra.Gis.Geodatabase.ShapefileFormat
             if (polygons == null)
                 throw new ArgumentNullException("polygons");
 
-            // Both files are recreated and truncated; the header area is skipped now and filled
+            // Both files are recreated and truncated; the header area is reserved now and filled
             // last, once the total length and extent are known.
             BinaryWriter shpWriter = new BinaryWriter(new BufferedStream(new FileStream(filePath, FileMode.Create)));
-            string shxFilePath = Path.ChangeExtension(filePath, ".shx");
-            BinaryWriter shxWriter = new BinaryWriter(new BufferedStream(new FileStream(shxFilePath, FileMode.Create)));
+            BinaryWriter shxWriter = null;
             try
             {
+                string shxFilePath = Path.ChangeExtension(filePath, ".shx");
+                shxWriter = new BinaryWriter(new BufferedStream(new FileStream(shxFilePath, FileMode.Create)));
+                shpWriter.BaseStream.SetLength(100);
+                shxWriter.BaseStream.SetLength(100);
                 shpWriter.BaseStream.Seek(100, SeekOrigin.Begin);
                 shxWriter.BaseStream.Seek(100, SeekOrigin.Begin);
 
@@ -175,7 +178,8 @@ namespace Melrotra.Gis.Geodatabase.ShapefileFormat
             finally
             {
                 shpWriter.Close();
-                shxWriter.Close();
+                if (shxWriter != null)
+                    shxWriter.Close();
             }
         }
 

@@ -47,6 +47,21 @@ namespace Melrotra.Gis.Geodatabase.Tests
 
             Assert.Throws<ObjectDisposedException>(() => database.MergePolygons("Parcels", "zone", "Zones"));
             Assert.Throws<ArgumentOutOfRangeException>(() => ShapefileDatabase.OpenDatabase(Path.Combine(_DirectoryPath, "Missing")));
+
+            // The root keeps its separator, so its classes are not looked up in the working directory.
+            var workingDirectory = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = _DirectoryPath;
+            try
+            {
+                using (var root = ShapefileDatabase.OpenDatabase(Path.GetPathRoot(_DirectoryPath)))
+                {
+                    Assert.Throws<ArgumentOutOfRangeException>(() => root.OpenFeatureClass("Parcels"));
+                }
+            }
+            finally
+            {
+                Environment.CurrentDirectory = workingDirectory;
+            }
         }
 
         [Fact]
@@ -96,6 +111,37 @@ namespace Melrotra.Gis.Geodatabase.Tests
                 Assert.Equal(new[] { "|North|C|Upper", "2|South|A|", "3|Pond|B|" }, parcels.GetFeatures().Select(Describe));
                 Assert.Equal(rings, AllRings(parcels));
             }
+        }
+
+        [Fact]
+        public void StoreChanges_WritesAnEmptyClassAsValidFiles()
+        {
+            // A copy of Parcels whose .dbf header counts no rows.
+            foreach (var extension in new[] { ".shp", ".shx", ".dbf" })
+            {
+                File.Copy(Path.Combine(_DirectoryPath, "Parcels" + extension), Path.Combine(_DirectoryPath, "Empty" + extension));
+            }
+
+            var dbfPath = Path.Combine(_DirectoryPath, "Empty.dbf");
+            var bytes = File.ReadAllBytes(dbfPath);
+            bytes[4] = 0;
+            File.WriteAllBytes(dbfPath, bytes);
+            using (var database = ShapefileDatabase.OpenDatabase(_DirectoryPath))
+            {
+                var empty = database.OpenFeatureClass("Empty");
+                var code = new Field(empty.Fields["id"]);
+                code.Name = "code";
+                code.DataType = typeof(string);
+                empty.Fields.Add(code);
+                empty.StoreChanges();
+            }
+
+            // A text field with no values is one character wide, in its descriptor and in the
+            // record size; the .shp keeps its whole 100-byte header.
+            var stored = File.ReadAllBytes(dbfPath);
+            Assert.Equal(BitConverter.ToInt16(bytes, 10) + 1, BitConverter.ToInt16(stored, 10));
+            Assert.Equal(1, BitConverter.ToInt16(stored, 32 + 3 * 32 + 16));
+            Assert.Equal(100, new FileInfo(Path.Combine(_DirectoryPath, "Empty.shp")).Length);
         }
 
         [Fact]
