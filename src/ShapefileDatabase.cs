@@ -33,7 +33,6 @@ namespace Melrotra.Gis.Geodatabase
                 directoryPath = directoryPath.Substring(0, directoryPath.Length - 1);
             }
 
-            returnValue = null;
             if (!_Instances.TryGetValue(directoryPath, out returnValue))
             {
                 returnValue = _Instances[directoryPath] = new ShapefileDatabase(directoryPath);
@@ -128,7 +127,7 @@ namespace Melrotra.Gis.Geodatabase
             foreach (var feature in featureClass.GetFeatures())
             {
                 var attribute = feature.GetValue(mergingFieldIndex);
-                List<Feature> features = null;
+                List<Feature> features;
                 if (!featureGroups.TryGetValue(attribute, out features))
                 {
                     features = featureGroups[attribute] = new List<Feature>();
@@ -148,36 +147,32 @@ namespace Melrotra.Gis.Geodatabase
 
             var resultLayer = (PolygonLayer)resultFeatureClass.GeometryLayer;
 
-            using (var enumerator = featureGroups.Keys.GetEnumerator())
+            foreach (var attribute in featureGroups.Keys)
             {
-                while (enumerator.MoveNext())
+                var resultFeature = resultFeatureClass.CreateFeature();
+
+                var featureGroup = featureGroups[attribute];
+                // A lone feature keeps all its attribute values; a merged group keeps only the
+                // merging value, and its other fields keep their column defaults.
+                if (featureGroup.Count == 1)
                 {
-                    var attribute = enumerator.Current;
-                    var resultFeature = resultFeatureClass.CreateFeature();
-
-                    var featureGroup = featureGroups[attribute];
-                    // A lone feature keeps all its attribute values; a merged group keeps only the
-                    // merging value, and its other fields keep their column defaults.
-                    if (featureGroup.Count == 1)
+                    var sourceFeature = featureGroup[0];
+                    resultFeature.Geometry = resultLayer.CreatePolygonCopy((Polygon)sourceFeature.Geometry);
+                    var fieldCount = featureClass.Fields.Count;
+                    for (int n = 0; n < fieldCount; n++)
                     {
-                        var sourceFeature = featureGroup[0];
-                        resultFeature.Geometry = resultLayer.CreatePolygonCopy((Polygon)sourceFeature.Geometry);
-                        var fieldCount = featureClass.Fields.Count;
-                        for (int n = 0; n < fieldCount; n++)
-                        {
-                            resultFeature.SetValue(n, sourceFeature.GetValue(n));
-                        }
+                        resultFeature.SetValue(n, sourceFeature.GetValue(n));
                     }
-                    else
-                    {
-                        var set = new PolygonSetClass();
-                        foreach (var sourceFeature in featureGroup)
-                            set.Add((Polygon)sourceFeature.Geometry);
+                }
+                else
+                {
+                    var set = new PolygonSetClass();
+                    foreach (var sourceFeature in featureGroup)
+                        set.Add((Polygon)sourceFeature.Geometry);
 
-                        // The union of all polygons in the group becomes one result shape.
-                        resultFeature.Geometry = resultLayer.CreatePolygonSetUnion(set.GetEnumerator(), false);
-                        resultFeature.SetValue(mergingFieldIndex, attribute);
-                    }
+                    // The union of all polygons in the group becomes one result shape.
+                    resultFeature.Geometry = resultLayer.CreatePolygonSetUnion(set.GetEnumerator(), false);
+                    resultFeature.SetValue(mergingFieldIndex, attribute);
                 }
             }
 
@@ -314,7 +309,6 @@ namespace Melrotra.Gis.Geodatabase
                 ValidateFeatureClassName(name, "name", true);
             }
 
-            returnValue = null;
             if (!_FeatureClasses.TryGetValue(name, out returnValue))
             {
                 returnValue = _FeatureClasses[name] = new ShapefileFeatureClass(_DirectoryPath, name, Topology);

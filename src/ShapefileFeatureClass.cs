@@ -77,7 +77,7 @@ namespace Melrotra.Gis.Geodatabase
             IList<Polygon> polygons = PolygonShapeFile.Read(_ShpFilePath, (PolygonLayer)this.GeometryLayer);
             try
             {
-                ((IPolygonLayer)(PolygonLayer)this.GeometryLayer).AcceptChanges();
+                ((PolygonLayer)this.GeometryLayer).AcceptChanges();
             } 
             catch (Exception e)
             {

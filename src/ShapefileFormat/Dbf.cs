@@ -279,7 +279,7 @@ namespace Melrotra.Gis.Geodatabase.ShapefileFormat
         private static void WriteHeader(BinaryWriter writer, DataTable table, int[] columnSizes)
         {
             Debug.Assert(columnSizes.Length == table.Columns.Count);
-            writer.Write((byte)DbfVersion);
+            writer.Write(DbfVersion);
             DateTime now = DateTime.Now;
             // The year is stored as years since 1900.
             writer.Write((byte)(now.Year - 1900));
@@ -293,7 +293,7 @@ namespace Melrotra.Gis.Geodatabase.ShapefileFormat
             writer.Write((short)(columnSizes.Sum() + 1));
             for (int i = 0; i < 4; i++)
             {
-                writer.Write((int)0);
+                writer.Write(0);
             }
             writer.Write((byte)0);
             writer.Write((byte)0);
@@ -329,7 +329,7 @@ namespace Melrotra.Gis.Geodatabase.ShapefileFormat
             {
                 writer.Write((byte)'N');
             }
-            writer.Write((int)0);
+            writer.Write(0);
             if (isCharacter)
             {
                 // Written as two bytes, which fills both the length and decimal-count bytes,

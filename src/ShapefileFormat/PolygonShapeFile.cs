@@ -57,7 +57,7 @@ namespace Melrotra.Gis.Geodatabase.ShapefileFormat
                         reader.ReadDouble();
                     }
 
-                    Polygon polygon = ((IPolygonLayer)polygonLayer).CreatePolygon();
+                    Polygon polygon = polygonLayer.CreatePolygon();
                     int partCount = reader.ReadInt32();
                     int pointCount = reader.ReadInt32();
                     long remainingLength = reader.BaseStream.Length - reader.BaseStream.Position;
@@ -78,7 +78,7 @@ namespace Melrotra.Gis.Geodatabase.ShapefileFormat
 
                     for (int i = 0; i < partCount; i++)
                     {
-                        IRing ring = ((IPolygon)polygon).CreateRing();
+                        IRing ring = polygon.CreateRing();
                         int start = partStartIndices[i];
                         // The last part runs to pointCount; with starts 0 and 5 and 9 points,
                         // parts cover 0-4 and 5-8.
@@ -118,13 +118,12 @@ namespace Melrotra.Gis.Geodatabase.ShapefileFormat
                 shpWriter.BaseStream.Seek(100, SeekOrigin.Begin);
                 shxWriter.BaseStream.Seek(100, SeekOrigin.Begin);
 
-                long polygonCount = polygons.Count;
                 Envelope totalExtent = new Envelope();
                 List<int> partStartIndices = new List<int>();
                 List<POINT> points = new List<POINT>();
                 Envelope extent = new Envelope();
 
-                for (int i = 0; i < polygonCount; i++)
+                for (int i = 0; i < polygons.Count; i++)
                 {
                     // The index entry holds the record offset in 16-bit words; offset 100 bytes is
                     // stored as 50.
@@ -189,7 +188,7 @@ namespace Melrotra.Gis.Geodatabase.ShapefileFormat
         /// </summary>
         private static void GetData(Polygon polygon, List<int> partStartIndices, List<POINT> points, Envelope extent)
         {
-            IRingEnumerator rings = ((IPolygon)polygon).Rings;
+            IRingEnumerator rings = polygon.Rings;
             int partStart = 0;
             while (rings.MoveNext())
             {

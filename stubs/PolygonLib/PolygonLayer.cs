@@ -6,16 +6,10 @@ using NetTopologySuite.Geometries;
 
 namespace PolygonLib
 {
-    public interface IPolygonLayer
-    {
-        Polygon CreatePolygon();
-        void AcceptChanges();
-    }
-
     /// <summary>
     /// The polygons of one layer of a topology.
     /// </summary>
-    public class PolygonLayer : IPolygonLayer
+    public class PolygonLayer
     {
         private readonly List<Polygon> _Polygons = new List<Polygon>();
         private readonly List<Polygon> _NewPolygons = new List<Polygon>();
@@ -59,7 +53,7 @@ namespace PolygonLib
         public Polygon CreatePolygonCopy(Polygon polygon)
         {
             var returnValue = AddPolygon(new[] { polygon });
-            var rings = ((IPolygon)polygon).Rings;
+            var rings = polygon.Rings;
             while (rings.MoveNext())
             {
                 var ring = rings.Current;
