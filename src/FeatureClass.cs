@@ -10,7 +10,7 @@ namespace Melrotra.Gis.Geodatabase
     {
         private readonly List<Feature> _Features = new List<Feature>();
         private FieldCollection _Fields;
-        private Dictionary<IGeometry, Feature> _FeatureToGeometryMap;
+        private Dictionary<IGeometry, Feature> _GeometryToFeatureMap;
 
         protected FeatureClass()
         {
@@ -82,30 +82,30 @@ namespace Melrotra.Gis.Geodatabase
         }
 
         /// <summary>
-        /// The map is cached until ClearFeatureToGeometryMap; features created or given new
+        /// The map is cached until ClearGeometryToFeatureMap; features created or given new
         /// geometry afterwards are missed until it is cleared.
         /// </summary>
         internal Feature GetFeature(IGeometry geometry)
         {
-            if (_FeatureToGeometryMap == null)
+            if (_GeometryToFeatureMap == null)
             {
-                _FeatureToGeometryMap = new Dictionary<IGeometry, Feature>(_Features.Count);
+                _GeometryToFeatureMap = new Dictionary<IGeometry, Feature>(_Features.Count);
                 foreach (var feature in _Features)
                 {
                     // Features without a geometry are left out, so they cannot be found.
                     if (feature.Geometry != null)
                     {
-                        _FeatureToGeometryMap[feature.Geometry] = feature;
+                        _GeometryToFeatureMap[feature.Geometry] = feature;
                     }
                 }
             }
 
-            return _FeatureToGeometryMap[geometry];
+            return _GeometryToFeatureMap[geometry];
         }
 
-        internal void ClearFeatureToGeometryMap()
+        internal void ClearGeometryToFeatureMap()
         {
-            _FeatureToGeometryMap = null;
+            _GeometryToFeatureMap = null;
         }
 
         internal DataTable DataTable { get; private set; }

@@ -268,8 +268,8 @@ namespace Melrotra.Gis.Geodatabase
 
             // The maps and parent links are released only after all attributes are copied, since
             // the loop above depends on them.
-            firstFeatureClass.ClearFeatureToGeometryMap();
-            secondFeatureClass.ClearFeatureToGeometryMap();
+            firstFeatureClass.ClearGeometryToFeatureMap();
+            secondFeatureClass.ClearGeometryToFeatureMap();
             newLayer.ClearParents();
 
             resultFeatureClass.StoreChanges();

@@ -69,7 +69,7 @@ namespace Melrotra.Gis.Geodatabase.ShapefileFormat
                             {
                                 value = str.TrimEnd((char)ValuePaddingByte);
                             }
-                            else if (IsEmptyContainsOnlySpaces(str))
+                            else if (IsEmptyOrContainsOnlySpaces(str))
                             {
                                 value = DBNull.Value;
                             }
@@ -113,7 +113,7 @@ namespace Melrotra.Gis.Geodatabase.ShapefileFormat
             return table;
         }
 
-        private static bool IsEmptyContainsOnlySpaces(string str)
+        private static bool IsEmptyOrContainsOnlySpaces(string str)
         {
             for (int i = 0; i < str.Length; i++)
             {
